@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.Text;
 using System.Net;
 using System.Net.NetworkInformation;
+using System.Configuration;
 
 
 namespace NewDBDownload
@@ -13,7 +14,8 @@ namespace NewDBDownload
         static string strAppDirectory = string.Empty;
         static void Main(string[] args)
         {
-            string strFtpaddress = "ftp://203.0.113.13/MELRONIXRepository/";
+            string strFtpServerIP = ConfigurationManager.AppSettings["FtpServerIP"];
+            string strFtpaddress = "ftp://" + strFtpServerIP + "/MELRONIXRepository/";
             string strFileName = "MelronixPro.mdb";
             string strFtpUserName = "downloaduser";
             string strFtpPassword = "FTP_PASSWORD";
@@ -33,7 +35,7 @@ namespace NewDBDownload
                 LogText("/*******************Network Configuration End*********************/", strAppDirectory);
 
                 LogText("/*******************Trace Route*********************/", strAppDirectory);
-                string trace = pg.Ping("203.0.113.13");
+                string trace = pg.Ping(strFtpServerIP);
                 LogText(trace, strAppDirectory);
                 LogText("/*******************Trace Route End*********************/", strAppDirectory);
 
@@ -42,7 +44,7 @@ namespace NewDBDownload
 
                 LogText("Calling Database Download Funtion", strAppDirectory);
                 Console.WriteLine("Starting Downloading at: " +DateTime.Now.ToString());
-                pg.DownloadDatabaseFile(strAppDirectory + "\\", strFileName, strFtpaddress + "DatabaseFile/" + strFileName, strFtpaddress, strFtpUserName, strFtpPassword);
+                pg.DownloadDatabaseFile(strAppDirectory + Path.DirectorySeparatorChar, strFileName, strFtpaddress + "DatabaseFile/" + strFileName, strFtpaddress, strFtpUserName, strFtpPassword);
                 Console.WriteLine("File Downloaded at: " + DateTime.Now.ToString());
                 LogText("Calling Database Download Ends", strAppDirectory);
             }
@@ -197,7 +199,7 @@ namespace NewDBDownload
             string strName = string.Empty;
             try
             {
-                strName = strFilePath + "\\NewTextlog" + DateTime.Now.ToString("dd-MMM-yyyy") + ".txt";
+                strName = strFilePath + Path.DirectorySeparatorChar + "NewTextlog" + DateTime.Now.ToString("dd-MMM-yyyy") + ".txt";
                  if (!File.Exists(strName))
                 {
                     objWriter = File.CreateText(strName);
