@@ -273,7 +273,7 @@ namespace NewDBDownload
                             sb.AppendLine(string.Format("Reply from {0}: bytes={1} time={2}ms TTL={3}",
                                                address, bufferSize, reply.RoundtripTime, reply.Options.Ttl));
 
-                            if (mimPingTime == 0)
+                            if (receiveCount == 0)
                             {
                                 mimPingTime = reply.RoundtripTime;
                                 maxPingTime = mimPingTime;
@@ -305,7 +305,7 @@ namespace NewDBDownload
             {
                 LogText("Error:" + ex.Message + ", StackTrace:" + ex.StackTrace + ", Exception:" + ex.ToString() + ",Source:" + ex.Source, strAppDirectory);
             }
-            return sb.ToString();
+            return Convert.ToString(sb);
         }
 
 

@@ -14,7 +14,7 @@ namespace NewDBDownload.Tests
         static readonly byte[] OlderBytes = { 9, 9, 9 };
         static readonly Lazy<string> ServedRun = new Lazy<string>(() => RunProgram(true));
 
-        static string RunProgram(bool serveFile)
+        static string RunProgram(bool serveFile, string strServer = "127.0.0.1")
         {
             string strRoot = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
             string strServed = Path.Combine(strRoot, "ftp", "MELRONIXRepository", "DatabaseFile");
@@ -26,6 +26,8 @@ namespace NewDBDownload.Tests
             foreach (string strFile in Directory.GetFiles(AppContext.BaseDirectory))
                 File.Copy(strFile, Path.Combine(strApp, Path.GetFileName(strFile)));
             File.WriteAllBytes(Path.Combine(strApp, "MelronixPro.mdb"), OlderBytes);
+            string strConfig = Path.Combine(strApp, "NewDBDownload.dll.config");
+            File.WriteAllText(strConfig, File.ReadAllText(strConfig).Replace("127.0.0.1", strServer));
 
             using Process ftp = Process.Start("/usr/bin/python3",
                 "-m pyftpdlib -i 127.0.0.1 -p 21 -u downloaduser -P FTP_PASSWORD -d " + Path.Combine(strRoot, "ftp"));
@@ -97,6 +99,13 @@ namespace NewDBDownload.Tests
             string strApp = RunProgram(false);
             Assert.Equal(OlderBytes, File.ReadAllBytes(Path.Combine(strApp, "MelronixPro.mdb")));
             Assert.Contains("(550)", ReadLog(strApp));
+        }
+
+        [Fact]
+        public void HostNameSettingStillDownloads()
+        {
+            string strApp = RunProgram(true, "localhost");
+            Assert.Equal(ServedBytes, File.ReadAllBytes(Path.Combine(strApp, "MelronixPro.mdb")));
         }
     }
 }
