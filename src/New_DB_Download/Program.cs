@@ -246,7 +246,7 @@ namespace NewDBDownload
                     int sentCount = 0;
                     int receiveCount = 0;
                     int lostCount = 0;
-                    long mimPingTime = 0;
+                    long minPingTime = 0;
                     long maxPingTime = 0;
 
                     string ip = strIpAddress;
@@ -275,11 +275,11 @@ namespace NewDBDownload
 
                             if (receiveCount == 0)
                             {
-                                mimPingTime = reply.RoundtripTime;
-                                maxPingTime = mimPingTime;
+                                minPingTime = reply.RoundtripTime;
+                                maxPingTime = minPingTime;
                             }
-                            else if (reply.RoundtripTime < mimPingTime)
-                                mimPingTime = reply.RoundtripTime;
+                            else if (reply.RoundtripTime < minPingTime)
+                                minPingTime = reply.RoundtripTime;
                             else if (reply.RoundtripTime > maxPingTime)
                                 maxPingTime = reply.RoundtripTime;
 
@@ -298,7 +298,7 @@ namespace NewDBDownload
                     sb.AppendLine(string.Format("\tPackets: Sent = {0}, Received = {1}, Lost = {2}",
                                     sentCount, receiveCount, lostCount));
                     sb.AppendLine("Approximate round trip times in milli-seconds:");
-                    sb.AppendLine(string.Format("\tMinimum = {0}ms, Maximum = {1}ms", mimPingTime, maxPingTime));
+                    sb.AppendLine(string.Format("\tMinimum = {0}ms, Maximum = {1}ms", minPingTime, maxPingTime));
                 }
             }
             catch (Exception ex)
