@@ -105,7 +105,7 @@ namespace NewDBDownload
             _ftpServerIP = strFTPServer;
             _ftpUserID = strFtpUser;
             _ftpPassword = strFTPPass;
-            int intInterval = 0;
+            int intBytesRead = 0;
             int Bytes = 0;
             try
             {
@@ -144,17 +144,17 @@ namespace NewDBDownload
                 int pageSize = 4096;
                 byte[] contents = new byte[pageSize];
 
-                intInterval = responseStream.Read(contents, 0, pageSize);
+                intBytesRead = responseStream.Read(contents, 0, pageSize);
                 LogText("Info:Start Writing Bytes to DB File: " + FilePath + "Temp" + strDatabaseFileName, strAppDirectory);
 
                 Console.WriteLine("Start Writing Bytes at:" + DateTime.Now.ToString());
-                while (intInterval > 0)
+                while (intBytesRead > 0)
                 {
-                    Bytes = Bytes + intInterval;
-                    Console.WriteLine("Currently writing Bytes:"+intInterval.ToString() + " Total Bytes Written"+Bytes.ToString());
-                    LogText("Currently writing Bytes:" + intInterval.ToString()+" Total Bytes Written"+Bytes.ToString(), strAppDirectory);
-                    writeStream.Write(contents, 0, intInterval);
-                    intInterval = responseStream.Read(contents, 0, pageSize);
+                    Bytes = Bytes + intBytesRead;
+                    Console.WriteLine("Currently writing Bytes:"+intBytesRead.ToString() + " Total Bytes Written"+Bytes.ToString());
+                    LogText("Currently writing Bytes:" + intBytesRead.ToString()+" Total Bytes Written"+Bytes.ToString(), strAppDirectory);
+                    writeStream.Write(contents, 0, intBytesRead);
+                    intBytesRead = responseStream.Read(contents, 0, pageSize);
                 }
 
 
