@@ -249,14 +249,13 @@ namespace NewDBDownload
                     long minPingTime = 0;
                     long maxPingTime = 0;
 
-                    string ip = strIpAddress;
 
                   
                     // Create an instance of the ping options
                     options = new PingOptions();
                     
                     // Convert the given text to an address
-                    address = IPAddress.Parse(ip);
+                    address = IPAddress.Parse(strIpAddress);
 
                     sb = new System.Text.StringBuilder();
 
